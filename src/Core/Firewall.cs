@@ -65,8 +65,8 @@ public static class Firewall
                         case 2: blocked = true; break;
                     }
             }
-            // Blocked beats Ok, and with no matching rule the answer is NoRule, never Ok.
-            return blocked ? FirewallState.Blocked : allowed ? FirewallState.Ok : FirewallState.NoRule;
+            // Blocked beats Allowed, and with no matching rule the answer is Missing, never Allowed.
+            return blocked ? FirewallState.Blocked : allowed ? FirewallState.Allowed : FirewallState.Missing;
         }
         catch (Exception ex)
         {

@@ -37,10 +37,10 @@ public sealed class Identity
         {
             try
             {
-                var pfx = ProtectedData.Unprotect(File.ReadAllBytes(Paths.IdentityFile), Entropy, DataProtectionScope.CurrentUser);
-                var id = new Identity(Import(pfx));
+                var saved = ProtectedData.Unprotect(File.ReadAllBytes(Paths.IdentityFile), Entropy, DataProtectionScope.CurrentUser);
+                var id = new Identity(Import(saved));
                 // The decrypted PFX bytes are wiped once the certificate holds the key.
-                CryptographicOperations.ZeroMemory(pfx);
+                CryptographicOperations.ZeroMemory(saved);
                 return id;
             }
             catch (Exception ex)
