@@ -123,6 +123,12 @@ public sealed partial class Engine
             }, ct);
             var answer = await ch.ReadMsg(OfferMs, ct);
             if (answer.Tag == "decline") throw new DeclinedException(answer.Reason ?? $"\"{t.DeviceName}\" declined.");
+            if (answer.Tag == "cancel")
+            {
+                l.CancelledBy = t.DeviceName;
+                l.Cts.Cancel();
+                ct.ThrowIfCancellationRequested();
+            }
             if (answer.Tag != "accept") throw new ProtocolException("The other PC gave no answer.");
             List<ResumePoint>? from = null;
             while (t.Kind == "files")

@@ -7,7 +7,7 @@ public static class Names
 {
     static readonly char[] Bad = "<>:\"/\\|?*".ToCharArray();
 
-    public static string[] Parts(string path) => path.Split('/', '\\', StringSplitOptions.RemoveEmptyEntries);
+    public static string[] Parts(string path) => path.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>The trimmed text is one http or https address.</summary>
     public static bool IsLink(string text)

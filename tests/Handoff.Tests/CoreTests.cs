@@ -235,3 +235,23 @@ public class PathsTests
         finally { (Paths.DataDir, Paths.Loopback, Paths.Scratch, Paths.PortOverride) = (dir, loop, scratch, null); }
     }
 }
+
+public class NamesTests
+{
+    [Fact]
+    public void LandingNamesStayInTheFolderAndNeverOverwrite()
+    {
+        var root = Temp.Dir();
+        Assert.Equal(Path.Combine(root, "_", "_", "etc", "x.txt"), Names.Land(root, "../../etc/x.txt"));
+        Assert.Equal(Path.Combine(root, "C_", "a_b.txt"), Names.Land(root, @"C:\a|b.txt"));
+        File.WriteAllText(Path.Combine(root, "a.txt"), "");
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        Assert.Equal(Path.Combine(root, "a (2).txt"), Names.Land(root, "a.txt", taken));
+        Assert.Equal(Path.Combine(root, "b.txt"), Names.Land(root, "b.txt", taken));
+        Assert.Equal(Path.Combine(root, "B (2).TXT"), Names.Land(root, "B.TXT", taken));
+        Assert.Equal(["d", "e", "f.txt"], Names.Parts(@"d\e/f.txt"));
+        Assert.True(Names.IsLink(" https://example.org/a?b=1 "));
+        Assert.False(Names.IsLink("see https://example.org"));
+        Assert.False(Names.IsLink("ftp://example.org"));
+    }
+}

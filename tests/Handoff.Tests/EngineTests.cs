@@ -25,6 +25,28 @@ public class DiscoveryTests
     }
 
     [Fact]
+    public void OutsideLoopbackTheEngineWaitsForTheFirewallIntro()
+    {
+        Temp.DataDir();
+        Paths.Loopback = false;
+        using var db = new Db();
+        var e = new Engine(db);
+        try
+        {
+            e.Start();
+            Assert.False(e.Running);
+            e.Update(s => s.FirewallIntroDone = true);
+            Assert.True(e.Running);
+            Assert.Empty(e.ListeningOn());
+        }
+        finally
+        {
+            e.Stop();
+            Paths.Loopback = true;
+        }
+    }
+
+    [Fact]
     public async Task APortInUseShowsInListenError()
     {
         using var a = new Pc("Alpha");
