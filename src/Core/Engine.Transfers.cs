@@ -125,8 +125,7 @@ public sealed partial class Engine
             if (answer.Tag == "decline") throw new DeclinedException(answer.Reason ?? $"\"{t.DeviceName}\" declined.");
             if (answer.Tag == "cancel")
             {
-                l.CancelledBy = t.DeviceName;
-                l.Cts.Cancel();
+                CancelledThere(l);
                 ct.ThrowIfCancellationRequested();
             }
             if (answer.Tag != "accept") throw new ProtocolException("The other PC gave no answer.");
@@ -213,7 +212,7 @@ public sealed partial class Engine
                 {
                     var m = await ch.ReadMsg(Timeout.Infinite, ct);
                     if (m.Tag == "pause") { l.PausedRemote = m.Ok; Paused(l); }
-                    else if (m.Tag == "cancel") { l.CancelledBy = t.DeviceName; l.Cts.Cancel(); }
+                    else if (m.Tag == "cancel") CancelledThere(l);
                     else if (m.Tag == "got" && m.Idx >= 0 && m.Idx < t.Items.Count) Ended(l, m.Idx, m.Ok);
                     else if (m.Tag == "done") done.TrySetResult();
                 }
@@ -336,8 +335,7 @@ public sealed partial class Engine
                 if (!ask.IsCompleted)
                 {
                     if ((await next).Tag != "cancel") throw new ProtocolException("The other PC sent something unexpected.");
-                    l.CancelledBy = t.DeviceName;
-                    l.Cts.Cancel();
+                    CancelledThere(l);
                     ct.ThrowIfCancellationRequested();
                 }
                 if (!await ask) refuse = $"\"{Settings.DeviceName}\" declined.";
@@ -429,8 +427,7 @@ public sealed partial class Engine
                         Paused(l);
                         break;
                     case "cancel":
-                        l.CancelledBy = t.DeviceName;
-                        l.Cts.Cancel();
+                        CancelledThere(l);
                         ct.ThrowIfCancellationRequested();
                         break;
                 }
@@ -489,6 +486,13 @@ public sealed partial class Engine
         l.Ended[i] = true;
         if (ok) l.T.FilesOk++;
         else l.T.FilesFailed++;
+    }
+
+    /// <summary>The other side cancelled: the transfer stops, and says where it was cancelled.</summary>
+    static void CancelledThere(Live l)
+    {
+        l.CancelledBy = l.T.DeviceName;
+        l.Cts.Cancel();
     }
 
     static string Cancelled(Live l) => l.CancelledBy == "" ? "" : $"Cancelled on {l.CancelledBy}.";
