@@ -271,6 +271,8 @@ public sealed partial class Engine
             await using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
                 for (long left = length; left > 0;)
                 {
+                    while (l.T.PausedLocal && !l.T.Finished) await Task.Delay(100);
+                    if (l.T.Finished) throw new IOException("The transfer has ended.");
                     var n = await s.ReadAsync(buf.AsMemory(0, (int)Math.Min(left, buf.Length)));
                     if (n == 0) throw new IOException("The phone stopped sending.");
                     await file.WriteAsync(buf.AsMemory(0, n));

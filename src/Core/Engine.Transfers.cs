@@ -110,8 +110,8 @@ public sealed partial class Engine
         var ct = l.Cts.Token;
         try
         {
-            if (t.Kind == "files") Collect(l, paths);
-            Begin(l, "out", t.Kind == "files" ? JsonSerializer.Serialize(paths) : "");
+            try { if (t.Kind == "files") Collect(l, paths); }
+            finally { Begin(l, "out", t.Kind == "files" ? JsonSerializer.Serialize(paths) : ""); }
             lock (_gate) if (_pausedPeers.Contains(t.DeviceId)) throw new DeclinedException($"\"{t.DeviceName}\" is not receiving right now.");
             var ch = l.Ch = await Connect(l, first: true);
             t.State = XferState.Waiting;

@@ -208,7 +208,7 @@ public sealed partial class Engine
             {
                 var m = await ch.ReadMsg(30_000, ct);
                 if (string.IsNullOrEmpty(m.Id)) return;
-                Hear(m.Id, m.Name, ch.Remote.ToString(), m.Port, ch.PeerFingerprint);
+                if (m.Id != Settings.DeviceId) Hear(m.Id, m.Name, ch.Remote.ToString(), m.Port, ch.PeerFingerprint);
                 switch (m.Tag)
                 {
                     case "hello":

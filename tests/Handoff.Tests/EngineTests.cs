@@ -94,6 +94,8 @@ public class AddByAddressTests
 
         foreach (var bad in new[] { "", "  ", "127.0.0.1:notaport", "127.0.0.1:70000", "a b", "http://x/" })
             Assert.StartsWith("That is not an address.", await a.E.AddByAddress(bad));
+        Assert.Equal("That address is this PC.", await a.E.AddByAddress("127.0.0.1:" + a.E.Settings.EffectivePort));
+        Assert.DoesNotContain(a.E.Devices(), d => d.Id == a.Id);
         Assert.Empty(a.E.Settings.ManualPeers);
     }
 }

@@ -100,6 +100,33 @@ public class PhoneTests
     }
 
     [Fact]
+    public async Task AnUploadCancelledWhileItsBodyComesLeavesNoFileAndGetsNoOk()
+    {
+        using var pc = new Pc("Desk");
+        var (p, _) = pc.E.ReceiveFromPhone();
+        var yes = await Http.PostAsync(p.Url + "/offer", new StringContent("""[{"name":"big.bin","size":200000}]"""));
+        var grant = JsonDocument.Parse(await yes.Content.ReadAsStringAsync()).RootElement.GetProperty("grant").GetString();
+        using var phone = new TcpClient();
+        await phone.ConnectAsync(IPAddress.Loopback, pc.E.Settings.PhonePort);
+        var s = phone.GetStream();
+        await s.WriteAsync(Encoding.ASCII.GetBytes($"POST /{p.Token}/up/0?g={grant} HTTP/1.1\r\nContent-Length: 200000\r\n\r\n"));
+        await s.WriteAsync(new byte[1000]);
+        await Temp.Until(() => p.T!.Done > 0);
+        pc.E.Cancel(p.T!.Xfer);
+        Assert.Equal(XferState.Cancelled, p.T.State);
+
+        var answer = "";
+        try
+        {
+            await s.WriteAsync(new byte[199_000]);
+            answer = await new StreamReader(s).ReadToEndAsync();
+        }
+        catch (IOException) { } // the PC closed the connection
+        Assert.DoesNotContain("200 OK", answer);
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(pc.Received, "Phone")));
+    }
+
+    [Fact]
     public void NoLinkWhenStoppedOrAFileIsMissing()
     {
         using var pc = new Pc("Desk");

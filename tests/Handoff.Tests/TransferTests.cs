@@ -79,6 +79,19 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task AMissingFileFailsAndStillMakesAFullHistoryRow()
+    {
+        using var a = new Pc("Alpha");
+        using var b = new Pc("Beta");
+        await Pc.Meet(a, b);
+        var failed = await Finished(a.E.SendFiles(b.Id, [Source("one.txt", 5), "/nowhere/gone.txt"])!);
+        Assert.Equal((XferState.Failed, "\"/nowhere/gone.txt\" is not there any more."), (failed.State, failed.Note));
+        var row = a.Db.History().Single();
+        Assert.Equal(("out", b.Id, "Beta", "files", "Failed", failed.Note), (row.Dir, row.DeviceId, row.DeviceName, row.Kind, row.Result, row.Detail));
+        Assert.InRange(row.Ts, Fmt.Now - 60_000, Fmt.Now);
+    }
+
+    [Fact]
     public async Task DeclinedOrAcceptedWithoutAsking()
     {
         using var a = new Pc("Alpha");
