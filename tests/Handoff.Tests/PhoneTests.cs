@@ -35,7 +35,8 @@ public class PhoneTests
         Assert.Contains($"/{p.Token}/zip", page);
         Assert.True(p.Opened);
         Assert.Equal("first file", await Http.GetStringAsync(p.Url + "/f/0"));
-        Assert.Equal([true, false], p.Got);
+        await Temp.Until(() => p.Got[0]); // marked once the body has gone out
+        Assert.False(p.Got[1]);
 
         using var zip = new ZipArchive(new MemoryStream(await Http.GetByteArrayAsync(p.Url + "/zip")));
         Assert.Equal(["one.txt", "two.txt"], zip.Entries.Select(e => e.FullName));
