@@ -107,9 +107,9 @@ public static class Firewall
             return 0;
         var ports = AllValues("LPort").Concat(AllValues("LPort2_10")).ToList();
         if (ports.Count > 0 && !ports.Any(MatchesPort)) return 0;
-        // A block rule counts only when it names this program.
+        // A block rule counts when it names this program or covers the port.
         if (string.Equals(FirstValue("Action"), "Block", StringComparison.OrdinalIgnoreCase))
-            return app != null ? 2 : 0;
+            return app != null || ports.Count > 0 ? 2 : 0;
         // Another computer reaches us only if the rule allows it from there.
         if (remote.Any() && !remote.Any(r => r.Equals("LocalSubnet", StringComparison.OrdinalIgnoreCase))) return 0;
         // A rule naming neither program nor port would open everything; it is not counted as

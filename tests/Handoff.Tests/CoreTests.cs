@@ -82,7 +82,7 @@ public class FirewallTests
     [InlineData("v2|Action=Allow|Active=TRUE|Dir=In|Protocol=6|Profile=Private|App=/opt/handoff/Handoff.exe|", 1)]
     [InlineData("v2|Action=Allow|Active=TRUE|Dir=In|Protocol=6|LPort=53530-53533|RA4=LocalSubnet|", 1)]
     [InlineData("v2|Action=Block|Active=TRUE|Dir=In|App=/opt/handoff/Handoff.exe|", 2)]
-    [InlineData("v2|Action=Block|Active=TRUE|Dir=In|LPort=53530|", 0)]
+    [InlineData("v2|Action=Block|Active=TRUE|Dir=In|LPort=53530|", 2)]
     [InlineData("v2|Action=Allow|Active=TRUE|Dir=In|Profile=Public|App=/opt/handoff/Handoff.exe|", 0)]
     [InlineData("v2|Action=Allow|Active=TRUE|Dir=In|Protocol=17|LPort=53530|", 0)]
     [InlineData("v2|Action=Allow|Active=TRUE|Dir=In|LPort=53531-53540|", 0)]
