@@ -84,7 +84,7 @@ public sealed class DevicesPage : PageBase {
     public override void Tick() {
         var engine = App.Engine;
         var devices = engine.Devices();
-        var sig = string.Join("|", devices.Select(d => $"{d.Id}:{d.Name}:{d.Online}:{d.Verified}:{d.AutoAccept}:{d.KeyChanged}:{d.Host}")) + "#" + (App.PendingSend?.Count ?? -1) + "#" + UiKit.IsDark;
+        var sig = string.Join("|", devices.Select(d => $"{d.Id}:{d.Name}:{d.Online}:{d.Verified}:{d.AutoAccept}:{d.KeyChanged}:{d.Host}:{d.Port}:{d.Manual}")) + "#" + (App.PendingSend?.Count ?? -1) + "#" + UiKit.IsDark;
         // The signature folds in every device field a tile shows, whether a send is pending (-1
         // when none, so an empty pending list still differs) and the theme; tiles are rebuilt only
         // when it changes, so a field shown on a tile but left out here would go stale.

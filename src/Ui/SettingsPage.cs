@@ -87,9 +87,9 @@ public sealed class SettingsPage : PageBase
         _subfolder.Click += (_, _) => { if (!_loading) Save(s => s.SubfolderPerSender = _subfolder.IsChecked == true, ""); };
 
         // -- systems and start-up -----------------------------------------
-        _autostart.Click += (_, _) => SetAutostart(_autostart.IsChecked == true);
-        // The box is re-read from disk afterwards, so a failed or skipped shortcut change shows
-        // its real state.
+        // Each box is re-read afterwards, so a failed or skipped change (scratch mode) shows its
+        // real state.
+        _autostart.Click += (_, _) => { SetAutostart(_autostart.IsChecked == true); _autostart.IsChecked = AutostartOn(); };
         _sendTo.Click += (_, _) => { SetSendTo(_sendTo.IsChecked == true); _sendTo.IsChecked = SendToOn(); };
 
         // -- appearance ------------------------------------------------------
