@@ -1,9 +1,3 @@
-using System;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using QRCoder;
-
 namespace Handoff.Core;
 
 // ---- errors --------------------------------------------------------------------------------

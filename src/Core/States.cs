@@ -1,9 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
-using Windows.Data.Xml.Dom;
-using Windows.UI.Notifications;
-
 namespace Handoff.Core;
 
 /// <summary>Whether Windows will let another device reach us at all. A firewall that silently drops

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Handoff.Core;
 using Microsoft.Win32;
-using Grid = System.Windows.Controls.Grid;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Handoff.Ui;
