@@ -289,7 +289,7 @@ public sealed class Channel : IDisposable
 	public static readonly JsonSerializerOptions Json = new()
 	{
 		PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-		DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault,
+		DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
 	};
 
 	public Task Send(Msg m, CancellationToken ct = default)
@@ -333,8 +333,7 @@ public sealed class Channel : IDisposable
 		await _ssl.ReadExactlyAsync(_head, ct);
 		// The length is signed. A negative value from the peer fails the minimum checks below.
 		int len = BinaryPrimitives.ReadInt32BigEndian(_head.AsSpan(1));
-		byte kind = _head[0];
-		switch (kind)
+		switch (_head[0])
 		{
 			case 1:
 			{

@@ -45,7 +45,7 @@ public static class Firewall
         {
             // Only the Standard (Private) profile is checked. A firewall turned off there wins
             // over any rule.
-            using (var profile = Registry.LocalMachine.OpenSubKey(string.Concat(Local, @"\StandardProfile")))
+            using (var profile = Registry.LocalMachine.OpenSubKey(Local + @"\StandardProfile"))
                 if (profile?.GetValue("EnableFirewall") is int off && off == 0) return FirewallState.Off;
 
             var allowed = false;
@@ -154,7 +154,7 @@ public static class Firewall
             }
             // netsh is taken from the system folder by full path so a netsh.exe elsewhere on the
             // search path is not used.
-            using var p = Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "netsh.exe"), commands[i])
+            using var p = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "netsh.exe"), commands[i])
             { UseShellExecute = false, CreateNoWindow = true })!;
             // Waits at most 20 seconds per step.
             p.WaitForExit(20000);
@@ -173,7 +173,7 @@ public static class Firewall
         try
         {
             // runas needs UseShellExecute=true; that is what raises the elevation prompt.
-            using var p = Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, $"--firewall-add {tcpPort} {phonePort} {discoveryPort}")
+            using var p = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--firewall-add {tcpPort} {phonePort} {discoveryPort}")
                 { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden });
             if (p == null) return false;
             await p.WaitForExitAsync();

@@ -40,7 +40,6 @@ public sealed class HistoryPage : PageBase
 
     public override void Tick()
     {
-        _ = App.Engine.Revision;
         // The change key folds three counts into one int: finished transfers ×1000, total
         // transfers, and 500000 when the dark theme is on. For example, 3 finished of 7 in dark
         // mode gives 3000 + 7 + 500000 = 503007. A theme switch changes the key, so cell colours
@@ -68,7 +67,7 @@ public sealed class HistoryPage : PageBase
         if (index < 0 || index >= _rows.Count) return;
         var h = _rows[index];
         var actions = new WrapPanel();
-        void Act(string text, System.Action click)
+        void Act(string text, Action click)
         {
             var b = UiKit.Ghost(text, click);
             b.Margin = new Thickness(0, 0, 8, 6);
@@ -104,7 +103,7 @@ public sealed class HistoryPage : PageBase
                 // Sends directly only to an online device whose key is unchanged; otherwise the
                 // user is offered a device choice.
                 if (d != null && d.Online && !d.KeyChanged) App.Send(h.DeviceId, sources);
-                else ((App)System.Windows.Application.Current).OfferSend(sources);
+                else ((App)Application.Current).OfferSend(sources);
                 UiKit.Navigate?.Invoke("Devices");
             });
             if (sources.Count == 1 && (System.IO.File.Exists(sources[0]) || System.IO.Directory.Exists(sources[0])))

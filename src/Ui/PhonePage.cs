@@ -104,7 +104,6 @@ public sealed class PhonePage : PageBase
             // the QR code is not redrawn every tick.
             if (!_cards.TryGetValue(p.Token, out var v))
             {
-                var qrSize = 230.0;
                 var status = UiKit.T("", 13, null, wrap: true);
                 var time = UiKit.T("", 12.5, UiKit.Dim);
                 var address = UiKit.Raw(p.Url);
@@ -118,7 +117,7 @@ public sealed class PhonePage : PageBase
                     : "Send to phone: " + Fmt.Count(p.Files.Count, "file")
                      + ", " + Fmt.Size(p.Files.Sum(f => f.Size));
                 var text = UiKit.Stack(10,
-                    UiKit.T(caption, 16, null,  true),
+                    UiKit.T(caption, 16, bold: true),
                     UiKit.T("Scan this with the phone's camera. The phone has to be on the same network as " +
                         "this PC.", 12.5, UiKit.Dim, wrap: true),
                     status,
@@ -129,7 +128,7 @@ public sealed class PhonePage : PageBase
                         "gets this code while it is live gets the same page.", 12, UiKit.Watch, wrap: true),
                     close);
 
-                var qr = Qr.Draw(p.Url, qrSize);
+                var qr = Qr.Draw(p.Url, 230);
                 var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 grid.ColumnDefinitions.Add(new ColumnDefinition());

@@ -34,17 +34,16 @@ public sealed class SettingsPage : PageBase
 
     static TextBox Box(double width)
     {
-        var box = new TextBox { Width = width, TextAlignment = TextAlignment.Left,
-                                HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        return box;
+        return new TextBox { Width = width, TextAlignment = TextAlignment.Left,
+                             HorizontalAlignment = HorizontalAlignment.Left };
     }
 
     static StackPanel Line(params UIElement[] kids)
     {
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var k in kids)
         {
-            if (k is FrameworkElement fe) { fe.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            if (k is FrameworkElement fe) { fe.VerticalAlignment = VerticalAlignment.Center;
                                             fe.Margin = new Thickness(0, 0, 10, 0); }
             row.Children.Add(k);
         }
@@ -102,7 +101,7 @@ public sealed class SettingsPage : PageBase
 
         // -- firewall ------------------------------------------------------
         _rule = new Button { Content = "Add firewall rule",
-                             HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+                             HorizontalAlignment = HorizontalAlignment.Left };
         _rule.Click += async (_, _) =>
         {
             var s = App.Engine.Settings;
@@ -124,7 +123,7 @@ public sealed class SettingsPage : PageBase
             App.Engine.ClearFinished();
             Say("History cleared.");
         });
-        clear.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        clear.HorizontalAlignment = HorizontalAlignment.Left;
 
         // -- assemble --------------------------------------------------------
         Content = UiKit.Stack(14,
@@ -194,7 +193,7 @@ public sealed class SettingsPage : PageBase
 
     void ChooseFolder()
     {
-        var dlg = new Microsoft.Win32.OpenFolderDialog
+        var dlg = new OpenFolderDialog
         {
             Title = "Choose the folder for received files",
             InitialDirectory = Directory.Exists(App.Engine.Settings.Received)
@@ -212,7 +211,7 @@ public sealed class SettingsPage : PageBase
             File.WriteAllText(test, "");
             File.Delete(test);
         }
-        catch (System.Exception e) { Say("That folder cannot be written to: " + e.Message, true); return; }
+        catch (Exception e) { Say("That folder cannot be written to: " + e.Message, true); return; }
         Save(s => s.ReceivedFolder = folder, "Received folder changed.");
     }
 
@@ -392,7 +391,7 @@ public sealed class SettingsPage : PageBase
             if (on) key.SetValue("Handoff", $"\"{Environment.ProcessPath}\" --tray");
             else key.DeleteValue("Handoff", false);
         }
-        catch (System.Exception e) { Log.Write("Autostart: " + e.Message); }
+        catch (Exception e) { Log.Write("Autostart: " + e.Message); }
     }
 
     /// First programme start after an installation turns start-up with Windows on, once.
@@ -440,6 +439,6 @@ public sealed class SettingsPage : PageBase
             link.Description = "Send to another PC on your network with Handoff";
             link.Save();
         }
-        catch (System.Exception e) { Log.Write("Send to menu: " + e.Message); }
+        catch (Exception e) { Log.Write("Send to menu: " + e.Message); }
     }
 }

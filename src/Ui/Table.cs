@@ -82,12 +82,10 @@ public sealed class Table : Grid
             // beyond the column count are ignored.
             for (var col = 0; col < _cols.Length && col < rows[ri].Length; col++)
             {
-                var text = rows[ri][col];
-                var size = 12.5;
                 var brush =
                     color?.Invoke(ri, col) ??
                     (col == 0 ? UiKit.Fg : UiKit.Dim); // First column brighter, the rest dim.
-                var cell = UiKit.T(text, size, brush, wrap: wrap);
+                var cell = UiKit.T(rows[ri][col], 12.5, brush, wrap: wrap);
                 // With a click handler, cells must let the mouse through, or hovering text would
                 // not reach the hit area behind it.
                 cell.IsHitTestVisible = click == null; // Clicks belong to the hit area.

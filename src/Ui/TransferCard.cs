@@ -92,8 +92,7 @@ public sealed class TransferCard : Border
         }
         else
         {
-            var count = t.FileCount;
-            var line = $"{Fmt.Size(t.Done)} of {Fmt.Size(t.Total)}  ·  {Fmt.Count(count, "file")}";
+            var line = $"{Fmt.Size(t.Done)} of {Fmt.Size(t.Total)}  ·  {Fmt.Count(t.FileCount, "file")}";
             // Speed and time left appear only while bytes are moving; a negative EtaMs hides the
             // estimate and keeps the speed.
             if (t.State == XferState.Running && t.Speed > 0) line += "  ·  " + Fmt.Speed(t.Speed)
